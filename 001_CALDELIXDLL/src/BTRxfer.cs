@@ -181,6 +181,9 @@ namespace CALDELIX_DLL
                 }
 
 
+                // The echo count starts before the first byte goes out, so the lines the machine
+                // echoes while the file is still being sent are counted.
+                _CurrentLine = 0;
                 // The raw file bytes are sent, not the cleaned _CurrentProgram. Only the .txt copy
                 // written below has spaces and blank lines removed.
                 using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
@@ -193,7 +196,6 @@ namespace CALDELIX_DLL
                         buf = reader.ReadBytes(8);
                     }
                 }
-                _CurrentLine = 0;
                 File.WriteAllLines(filePath.Replace(".noc",".txt"), _CurrentProgram);
             }
             catch (Exception exc)
