@@ -414,15 +414,17 @@ namespace CALDELIX_DLL
                             _ExecPercent = (_ExecCurrent * 100) / (int)stream.Length;
                     }
                     // Progress is reset once the write finishes. Progress after that comes from
-                    // the echo counting in DataReceivedHandler, which _ExecSent turns on.
+                    // the echo counting in DataReceivedHandler, which _ExecSent turns on when
+                    // there are bytes to count.
                     _ProgSend = false;
                     _ExecPercent = 0;
                     _ExecCurrent = 0;
-                    _ExecSent = true;
+                    _ExecSent = _ExecSize > 0;
                 }
             }
             catch (Exception exc)
             {
+                _ProgSend = false;
                 _Error = exc.Message;
                 LogCALDELIX("ERROR (SendEXEC) = " + _Error);
                 return 1;
@@ -455,8 +457,8 @@ namespace CALDELIX_DLL
                 if (_ExecSent)
                 {
                     _ExecCurrent = _ExecCurrent + indata.Length;
-                    // _ExecSize is only set by SendEXEC, and _ExecSent is only set there too, so
-                    // this division never sees a size left unset by that path.
+                    // _ExecSent is only set by SendEXEC, and only for a file of one byte or more,
+                    // so this division never sees a size of 0.
                     _ExecPercent = (_ExecCurrent * 100) / _ExecSize;
                     if (_ExecPercent >= 100)
                     {
@@ -545,8 +547,9 @@ namespace CALDELIX_DLL
             {
                 _Error = exc.Message;
                 LogCALDELIX("ERROR (DataReceivedHandler) = " + _Error);
-                // Rethrows on the serial port's event thread after the error is logged.
-                throw;
+                // The error is only logged: a throw on the serial port's event thread would end
+                // the host process.
+                return;
             }
         }
 
@@ -630,10 +633,17 @@ namespace CALDELIX_DLL
                 if (_SerialPort.IsOpen)
                 {
                     // "-E" is written before closing so the receiver gets it as the last data. The
-                    // state reset below only runs when nothing throws.
-                    _SerialPort.Write("-E");
-                    _SerialPort.Close();
-                    _SerialPort.Dispose();
+                    // port is closed even when the write fails; the state reset below only runs
+                    // when nothing throws.
+                    try
+                    {
+                        _SerialPort.Write("-E");
+                    }
+                    finally
+                    {
+                        _SerialPort.Close();
+                        _SerialPort.Dispose();
+                    }
                 }
             }
             catch (Exception exc)

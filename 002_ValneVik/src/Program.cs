@@ -38,7 +38,7 @@ namespace ValneVik
                     catch (Exception ex1)
                     {
                         String temp = ex1.Message;
-                        Console.WriteLine("Connection Failed: " + temp, "CALDELIX_DLL CheckConnection");
+                        Console.WriteLine("{0}: Connection Failed: {1}", "CALDELIX_DLL CheckConnection", temp);
                         return false;
                     }
                 }
@@ -53,7 +53,7 @@ namespace ValneVik
             catch (Exception ex)
             {
                 String temp = ex.Message;
-                Console.WriteLine("Connection Failed: " + temp, "CALDELIX_DLL CheckConnection");
+                Console.WriteLine("{0}: Connection Failed: {1}", "CALDELIX_DLL CheckConnection", temp);
                 return false;
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -89,6 +90,15 @@ namespace CALDELIX.Tests
             Assert.Equal(0, BTRxfer.SendEXEC("exec.bin"));
             Assert.Equal(0, BTRxfer.CloseSPExec());
             WaitFor(() => BTRxfer.GetExecPerc() == 100);
+            // After an empty exec file, and after one that fails on the closed exec port, the
+            // echo counts as lines again.
+            File.WriteAllText("empty.bin", "");
+            Assert.Equal(0, BTRxfer.SendEXEC("empty.bin"));
+            Assert.Equal(0, BTRxfer.SendString("N10\n"));
+            WaitFor(() => BTRxfer.GetLineNum() == 1);
+            Assert.Equal(1, BTRxfer.SendEXEC("exec.bin"));
+            Assert.Equal(0, BTRxfer.SendString("N20\n"));
+            WaitFor(() => BTRxfer.GetLineNum() == 2);
             Close();
         }
 
@@ -112,6 +122,12 @@ namespace CALDELIX.Tests
             Assert.Equal(0, BTRxfer.SendString("G01 X2\n"));
             WaitFor(() => BTRxfer.GetLineNum() == 1);
             Assert.Equal("N10G01X2\n", BTRxfer.ReturnedStrings.Last());
+            // A host whose collection handler throws gets the error logged, and the process goes on.
+            NotifyCollectionChangedEventHandler failingHost = (sender, e) => throw new InvalidOperationException("host");
+            BTRxfer.ReturnedStrings.CollectionChanged += failingHost;
+            Assert.Equal(0, BTRxfer.SendString("N20\n"));
+            WaitFor(() => BTRxfer.ReturnedStrings.Last() == "N20\n");
+            BTRxfer.ReturnedStrings.CollectionChanged -= failingHost;
             Close();
         }
 
