@@ -527,12 +527,12 @@ namespace CALDELIX_DLL
                 _LastLine = _LastLine + indata;
                 try
                 {
-                    int chk;
-                    // chk is _CurrentLine mod 100. A forced collection runs on partial chunks
-                    // whenever the line count is a multiple of 100, including 0.
-                    int i = Math.DivRem(_CurrentLine, 100, out chk);
+                    int remainder;
+                    // A forced collection runs on partial chunks whenever the line count is a
+                    // multiple of 100, including 0.
+                    Math.DivRem(_CurrentLine, 100, out remainder);
 
-                    if (chk == 0)
+                    if (remainder == 0)
                     {
                         GC.Collect();
                         GC.WaitForPendingFinalizers();
