@@ -37,8 +37,7 @@ namespace ValneVik
                     }
                     catch (Exception ex1)
                     {
-                        String temp = ex1.Message;
-                        Console.WriteLine("{0}: Connection Failed: {1}", "CALDELIX_DLL CheckConnection", temp);
+                        Console.WriteLine("{0}: Connection Failed: {1}", "CALDELIX_DLL CheckConnection", ex1.Message);
                         return false;
                     }
                 }
@@ -52,8 +51,7 @@ namespace ValneVik
             }
             catch (Exception ex)
             {
-                String temp = ex.Message;
-                Console.WriteLine("{0}: Connection Failed: {1}", "CALDELIX_DLL CheckConnection", temp);
+                Console.WriteLine("{0}: Connection Failed: {1}", "CALDELIX_DLL CheckConnection", ex.Message);
                 return false;
             }
 
